@@ -188,8 +188,8 @@ namespace DirectShowLib
 
     public class VideoRenderer : Filter
     {
-        // The video window: a plain control, nothing is drawn in it
-        internal readonly Control Window = new Control { Name = "VideoRenderer" };
+        // The video window: a plain black control, nothing is drawn in it
+        internal readonly Control Window = new Control { Name = "VideoRenderer", BackColor = System.Drawing.Color.Black };
 
         public VideoRenderer() : base("Video Renderer")
         {

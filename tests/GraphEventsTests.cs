@@ -61,18 +61,23 @@ namespace SybeTia.Tests
                 graph.m_AddToLog = s => { lock (log) log.Add(s); };
                 Assert.True(graph.GetStandardDirectShowInterfaces());
                 FilterGraph filterGraph = (FilterGraph)graph.m_graphBuilder;
-
-                graph.RunGraph();
-                WaitFor(() => { lock (log) return log.Contains(Running); });
-                Assert.Contains(Running, log);
-
-                graph.m_mediaControl.Stop();
-                filterGraph.Notify(EventCode.DeviceLost, IntPtr.Zero, (IntPtr)1);
-                WaitFor(() => filterGraph.State == FilterGraph.State_Running);
-                Assert.Equal(FilterGraph.State_Running, filterGraph.State);
-
                 Thread worker = (Thread)typeof(QuareNiaGraph_WithEventsThread).GetField("m_EventThread", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(graph);
-                graph.CloseInterfaces();
+                try
+                {
+                    graph.RunGraph();
+                    WaitFor(() => { lock (log) return log.Contains(Running); });
+                    Assert.Contains(Running, log);
+
+                    graph.m_mediaControl.Stop();
+                    filterGraph.Notify(EventCode.DeviceLost, IntPtr.Zero, (IntPtr)1);
+                    WaitFor(() => filterGraph.State == FilterGraph.State_Running);
+                    Assert.Equal(FilterGraph.State_Running, filterGraph.State);
+                }
+                finally
+                {
+                    // else the worker, a foreground thread, keeps the test run alive
+                    graph.CloseInterfaces();
+                }
                 Assert.True(worker.Join(5000));
             }
         }

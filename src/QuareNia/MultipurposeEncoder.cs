@@ -12,7 +12,7 @@ namespace QuareNia.MultipurposeEncoder
     [ComImport, Guid("d6861034-3a3c-45ee-bedb-a63d787969e2"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
     public interface ICalvalorMultipurposeDirectShowEncoder
     {
-        // the encoder's command line, %PIPE% standing for the stream it encodes
+        // sets the encoder's command line; an empty one is refused
         [PreserveSig]
         int SetCommandLine([MarshalAs(UnmanagedType.LPWStr)] string CommandLine);
     }

@@ -99,7 +99,7 @@ namespace DirectShowLib
         internal bool Connect(Pin output)
         {
             Pin input = output == null || output.Connected != null ? null : FindPin(PinDirection.Input, null, output.MediaType, true, 0);
-            if (input == null || input.Filter == output.Filter)
+            if (input == null)
                 return false;
             output.Connected = input;
             input.Connected = output;

@@ -65,6 +65,21 @@ namespace SybeTia.Tests
                 Assert.Equal(FilterGraph.State_Running, graph.State);
                 Assert.DoesNotContain("failed", Find<TextBox>(form, "tbLog").Text);
             }
+
+            // a camera whose microphone bears its name: the graph renames the second filter
+            Environment.SetEnvironmentVariable("STANDIN_AUDIO_DEVICES", "Stand-in Camera 1");
+            try
+            {
+                using (MainForm form = OpenForm())
+                {
+                    Encoder encoder = BuildGraphAndRun(form).Filters.OfType<Encoder>().Single();
+                    Assert.Equal(new[] { "Stand-in Camera 1", "Stand-in Camera 1 0001" }, encoder.Pins.Select(p => Upstream(p).Name));
+                }
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("STANDIN_AUDIO_DEVICES", null);
+            }
         }
 
         [Fact]

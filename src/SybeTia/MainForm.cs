@@ -195,9 +195,12 @@ namespace SybeTia
             // add the capture filter to the graph
             hr = m_Graph.m_graphBuilder.AddFilter(videoCaptureDevice, selectedItem);
 
-            // Any nonzero value stops here, including success codes other than S_OK.
-            if (hr != 0)
+            // A failure stops here; a success code such as that of a renamed duplicate name goes on.
+            if (hr < 0)
+            {
+                Marshal.ReleaseComObject(videoCaptureDevice);
                 return hr;
+            }
 
             if (PreviewAndRenderAudio)
             {
@@ -231,6 +234,8 @@ namespace SybeTia
                             {
                                 //---> no specific exit code here
                             }
+
+                            Marshal.ReleaseComObject(pinToRender);
                         }
                     }
                 }
@@ -256,6 +261,8 @@ namespace SybeTia
                             {
                                 //---> no specific exit code here
                             }
+
+                            Marshal.ReleaseComObject(pinToRender);
                         }
                     }
 
@@ -265,7 +272,9 @@ namespace SybeTia
             {
                 // find the the first output pin of the capture filter
                 IPin pinToRender = null;
-                if (m_Graph.m_captureGraphBuilder.FindPin(videoCaptureDevice, PinDirection.Output,  PinCategory.Capture, mediaType, true, 0, out pinToRender) == 0)
+                // A missing capture pin fails the step with FindPin's code.
+                hr = m_Graph.m_captureGraphBuilder.FindPin(videoCaptureDevice, PinDirection.Output,  PinCategory.Capture, mediaType, true, 0, out pinToRender);
+                if (hr == 0)
                 {
                     // Render uses Intelligent Connect, which tries filters already in the graph
                     // first, so the encoder added earlier can take this pin.

@@ -200,6 +200,7 @@ namespace DirectShowLib
     public class FilterGraph : IGraphBuilder, IMediaControl, IMediaEventEx, IVideoWindow
     {
         internal const int State_Stopped = 0, State_Running = 2;
+        internal const int VFW_S_DUPLICATE_NAME = 0x0004022D;
 
         internal readonly List<Filter> Filters = new List<Filter>();
         internal int State = State_Stopped;
@@ -210,12 +211,14 @@ namespace DirectShowLib
         private int notifyMessage;
         private IntPtr notifyInstanceData;
 
+        // A name already in the graph is changed, and the success code says so
         public int AddFilter(IBaseFilter pFilter, string pName)
         {
             Filter filter = Com.Unwrap<Filter>(pFilter);
-            filter.Name = pName;
+            bool duplicate = Filters.Any(f => f.Name == pName);
+            filter.Name = duplicate ? pName + " 0001" : pName;
             Filters.Add(filter);
-            return 0;
+            return duplicate ? VFW_S_DUPLICATE_NAME : 0;
         }
 
         // A free fitting input of a filter already in the graph first, else a new renderer

@@ -105,11 +105,11 @@ namespace SybeTia
 
 
                 strOperation = "create the Multipurpose Encoder instance";
-                Type ILSDStreamAdapterFilterType = Type.GetTypeFromCLSID(MultipurposeEncoder.CLSID_CalvalorMultipurposeDirectShowEncoder);
+                Type encoderType = Type.GetTypeFromCLSID(MultipurposeEncoder.CLSID_CalvalorMultipurposeDirectShowEncoder);
                 // The encoder is stored in a field because
                 // RenderDeviceSelectedInComboBoxToMultipurposeEncoder connects both devices to
                 // this same instance.
-                m_CalvalorMultipurposeEncoder = (IBaseFilter)Activator.CreateInstance(ILSDStreamAdapterFilterType);
+                m_CalvalorMultipurposeEncoder = (IBaseFilter)Activator.CreateInstance(encoderType);
 
                 hr = m_Graph.m_graphBuilder.AddFilter(m_CalvalorMultipurposeEncoder, "Calvalor Multipurpose DirectShow Encoder");
                 DsError.ThrowExceptionForHR(hr);
@@ -161,7 +161,7 @@ namespace SybeTia
         }
 
 
-        int RenderDeviceSelectedInComboBoxToMultipurposeEncoder(Guid FilterCategory, Guid mediaType, ComboBox ComboBox, bool PreviewAndRenderAudio)
+        int RenderDeviceSelectedInComboBoxToMultipurposeEncoder(Guid filterCategory, Guid mediaType, ComboBox comboBox, bool previewAndRenderAudio)
         {
             // Starts negative so each early return gives a failure HRESULT, which OpenURL turns
             // into an exception and a logged failing step.
@@ -169,15 +169,15 @@ namespace SybeTia
 
             // An item must be selected. With SelectedIndex at -1 the indexer throws, and OpenURL's
             // catch reports the current step as failed.
-            string selectedItem = ComboBox.Items[ComboBox.SelectedIndex].ToString();
+            string selectedItem = comboBox.Items[comboBox.SelectedIndex].ToString();
 
 
             if (selectedItem == null)
                 return hr;
 
         
-            IBaseFilter videoCaptureDevice = m_Graph.CreateCaptureDeviceInstanceFromName(FilterCategory, selectedItem);
-            if (videoCaptureDevice == null)
+            IBaseFilter captureDevice = m_Graph.CreateCaptureDeviceInstanceFromName(filterCategory, selectedItem);
+            if (captureDevice == null)
                 return hr;
 
 
@@ -187,38 +187,38 @@ namespace SybeTia
             {
                 if (mediaType == MediaType.Video)
                 {
-                    m_Graph.DisplayPropertyPages(this, videoCaptureDevice);
+                    m_Graph.DisplayPropertyPages(this, captureDevice);
                 }
             }
 
 
             // add the capture filter to the graph
-            hr = m_Graph.m_graphBuilder.AddFilter(videoCaptureDevice, selectedItem);
+            hr = m_Graph.m_graphBuilder.AddFilter(captureDevice, selectedItem);
 
             // A failure stops here; a success code such as that of a renamed duplicate name goes on.
             if (hr < 0)
             {
-                Marshal.ReleaseComObject(videoCaptureDevice);
+                Marshal.ReleaseComObject(captureDevice);
                 return hr;
             }
 
-            if (PreviewAndRenderAudio)
+            if (previewAndRenderAudio)
             {
                 if (mediaType == MediaType.Video)
                 {
                     // SmartTee
-                    IBaseFilter StreamAdapterVideoFilter = (IBaseFilter)new SmartTee();
+                    IBaseFilter smartTee = (IBaseFilter)new SmartTee();
 
 
-                    hr = m_Graph.m_graphBuilder.AddFilter(StreamAdapterVideoFilter, "Smart Tee");
+                    hr = m_Graph.m_graphBuilder.AddFilter(smartTee, "Smart Tee");
 
                     // Capture output goes into the Smart Tee, then one tee output goes to the
                     // encoder. Each step runs only if the previous one returned exactly 0.
                     if (hr == 0)
-                        hr = m_Graph.m_captureGraphBuilder.RenderStream(null, MediaType.Video, videoCaptureDevice, null, StreamAdapterVideoFilter);
+                        hr = m_Graph.m_captureGraphBuilder.RenderStream(null, MediaType.Video, captureDevice, null, smartTee);
 
                     if (hr == 0)
-                        hr = m_Graph.m_captureGraphBuilder.RenderStream(null, MediaType.Video, StreamAdapterVideoFilter, null, m_CalvalorMultipurposeEncoder);
+                        hr = m_Graph.m_captureGraphBuilder.RenderStream(null, MediaType.Video, smartTee, null, m_CalvalorMultipurposeEncoder);
 
                     if (hr == 0)
                     {
@@ -227,7 +227,7 @@ namespace SybeTia
                         // free after the encoder connection, and that output becomes the preview.
                         // A preview that fails leaves hr unchanged, so the encoder graph still
                         // runs.
-                        if (m_Graph.m_captureGraphBuilder.FindPin(StreamAdapterVideoFilter, PinDirection.Output, null, null, true, 0, out pinToRender) == 0)
+                        if (m_Graph.m_captureGraphBuilder.FindPin(smartTee, PinDirection.Output, null, null, true, 0, out pinToRender) == 0)
                         {
                             // render the video windows 
                             if (m_Graph.RenderVideoPin(pinToRender))
@@ -242,20 +242,20 @@ namespace SybeTia
                 else if (mediaType == MediaType.Audio)
                 {
                     // Infinite Tee
-                    IBaseFilter StreamAdapterFilter = (IBaseFilter)new InfTee();
+                    IBaseFilter infTee = (IBaseFilter)new InfTee();
 
 
-                    hr = m_Graph.m_graphBuilder.AddFilter(StreamAdapterFilter, "Infinite Tee");
+                    hr = m_Graph.m_graphBuilder.AddFilter(infTee, "Infinite Tee");
 
                     if (hr == 0)
-                        hr = m_Graph.m_captureGraphBuilder.RenderStream(null, MediaType.Audio, videoCaptureDevice, StreamAdapterFilter, m_CalvalorMultipurposeEncoder);
+                        hr = m_Graph.m_captureGraphBuilder.RenderStream(null, MediaType.Audio, captureDevice, infTee, m_CalvalorMultipurposeEncoder);
 
                     if (hr == 0)
                     {
                         IPin pinToRender;
                         // This takes the next unconnected audio output of the tee for playback. A
                         // playback failure does not change hr.
-                        if (m_Graph.m_captureGraphBuilder.FindPin(StreamAdapterFilter, PinDirection.Output, null, MediaType.Audio, true, 0, out pinToRender) == 0)
+                        if (m_Graph.m_captureGraphBuilder.FindPin(infTee, PinDirection.Output, null, MediaType.Audio, true, 0, out pinToRender) == 0)
                         {
                             if (m_Graph.RenderAudioPin(pinToRender))
                             {
@@ -273,7 +273,7 @@ namespace SybeTia
                 // find the the first output pin of the capture filter
                 IPin pinToRender = null;
                 // A missing capture pin fails the step with FindPin's code.
-                hr = m_Graph.m_captureGraphBuilder.FindPin(videoCaptureDevice, PinDirection.Output,  PinCategory.Capture, mediaType, true, 0, out pinToRender);
+                hr = m_Graph.m_captureGraphBuilder.FindPin(captureDevice, PinDirection.Output,  PinCategory.Capture, mediaType, true, 0, out pinToRender);
                 if (hr == 0)
                 {
                     // Render uses Intelligent Connect, which tries filters already in the graph
@@ -286,7 +286,7 @@ namespace SybeTia
             
             // The graph holds its own reference from AddFilter, so releasing ours here does not
             // remove the filter.
-            Marshal.ReleaseComObject(videoCaptureDevice);
+            Marshal.ReleaseComObject(captureDevice);
 
             return hr;
         }

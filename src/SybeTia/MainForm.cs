@@ -87,7 +87,7 @@ namespace SybeTia
         // Build the capture graph feeding the encoder and run it,
         // returns false and logs the failing step if not successfull
         /*********************************************************/
-        public bool OpenURL()
+        public bool BuildGraphAndRun()
 		{
 
             int hr = 0;
@@ -163,11 +163,11 @@ namespace SybeTia
 
         int RenderDeviceSelectedInComboBoxToMultipurposeEncoder(Guid filterCategory, Guid mediaType, ComboBox comboBox, bool previewAndRenderAudio)
         {
-            // Starts negative so each early return gives a failure HRESULT, which OpenURL turns
+            // Starts negative so each early return gives a failure HRESULT, which BuildGraphAndRun turns
             // into an exception and a logged failing step.
             int hr = -1;
 
-            // An item must be selected. With SelectedIndex at -1 the indexer throws, and OpenURL's
+            // An item must be selected. With SelectedIndex at -1 the indexer throws, and BuildGraphAndRun's
             // catch reports the current step as failed.
             string selectedItem = comboBox.Items[comboBox.SelectedIndex].ToString();
 
@@ -316,7 +316,7 @@ namespace SybeTia
             base.WndProc(ref m);
         }
 
-        private void Form1_Resize(object sender, EventArgs e)
+        private void MainForm_Resize(object sender, EventArgs e)
 		{
         }
 
@@ -347,16 +347,16 @@ namespace SybeTia
 
  
 
-        private void btnOpenSync_Click(object sender, EventArgs e)
+        private void btnBuildGraphAndRun_Click(object sender, EventArgs e)
         {
             // The graph is closed first so a second click rebuilds from scratch instead of adding
             // filters to the running graph.
             m_Graph.CloseInterfaces();
 
-            OpenURL();
+            BuildGraphAndRun();
         }
 
-        private void Form1_FormClosing(object sender, FormClosingEventArgs e)
+        private void MainForm_FormClosing(object sender, FormClosingEventArgs e)
         {
             m_Graph.CloseInterfaces();
         }
@@ -433,7 +433,7 @@ namespace SybeTia
             this.btnBuildGraphAndRun.TabIndex = 0;
             this.btnBuildGraphAndRun.Text = "Build graph and run";
             this.btnBuildGraphAndRun.UseVisualStyleBackColor = true;
-            this.btnBuildGraphAndRun.Click += new System.EventHandler(this.btnOpenSync_Click);
+            this.btnBuildGraphAndRun.Click += new System.EventHandler(this.btnBuildGraphAndRun_Click);
             // 
             // label1
             // 
@@ -560,9 +560,9 @@ namespace SybeTia
             this.Controls.Add(this.edtCommandLine);
             this.Name = "MainForm";
             this.Text = "Calvalor Multipurpose DirectShow Encoder demo";
-            this.FormClosing += new System.Windows.Forms.FormClosingEventHandler(this.Form1_FormClosing);
+            this.FormClosing += new System.Windows.Forms.FormClosingEventHandler(this.MainForm_FormClosing);
             this.Load += new System.EventHandler(this.MainForm_Load);
-            this.Resize += new System.EventHandler(this.Form1_Resize);
+            this.Resize += new System.EventHandler(this.MainForm_Resize);
             this.ResumeLayout(false);
             this.PerformLayout();
 

@@ -43,7 +43,7 @@ namespace SybeTia
 			//
 			InitializeComponent();
 
-            CoInitialize((IntPtr)0);
+            CoInitialize(IntPtr.Zero);
 
 
             m_Graph = new QuareNiaGraph_WithEventsMsg();
@@ -298,14 +298,10 @@ namespace SybeTia
         // WM_APP + 1
         protected override void WndProc(ref Message m)
         {
-            // This must equal the message id the graph posts to this window: 0x8001 is WM_APP
-            // (0x8000) + 1. The message is still passed on to base.WndProc after the graph events
-            // are handled.
-            const int WM_GRAPHNOTIFY = 0x8001;
-
+            // The message is still passed on to base.WndProc after the graph events are handled.
             switch (m.Msg)
             {
-                case WM_GRAPHNOTIFY:
+                case QuareNiaBaseGraph.WM_GRAPHNOTIFY:
                     {
                         m_Graph.HandleGraphEvent();
                         break;

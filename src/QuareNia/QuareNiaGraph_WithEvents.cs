@@ -86,22 +86,22 @@ namespace QuareNia
         // Event notification worker thread.
         public void WaitForEvent(object context)
         {
-            // Tell StartThread that we are running
+            // Tell GetStandardDirectShowInterfaces that we are running
             m_WaitThread.Set();
 
             SynchronizationContext Context = (SynchronizationContext)context;
 
             // Wait for event triggers
-            AutoResetEvent W1 = new AutoResetEvent(true);
-            // Swaps in the graph's event handle; W1's own initial signalled state is discarded.
-            W1.SafeWaitHandle = m_NotificationHandle;
+            AutoResetEvent graphEvent = new AutoResetEvent(true);
+            // Swaps in the graph's event handle; graphEvent's own initial signalled state is discarded.
+            graphEvent.SafeWaitHandle = m_NotificationHandle;
             // WaitAny returns the lowest signalled index, so pending graph events are handled
             // before the stop signal.
-            WaitHandle[] H1 = { W1, m_WaitEventCompleted };
+            WaitHandle[] waitHandles = { graphEvent, m_WaitEventCompleted };
             int signaled;
             do
             {
-                signaled = WaitHandle.WaitAny(H1, -1, false);
+                signaled = WaitHandle.WaitAny(waitHandles, Timeout.Infinite, false);
                 if (signaled == 0)
                 { 
                     HandleGraphEventFromThread(Context);
@@ -109,7 +109,7 @@ namespace QuareNia
             }
             while(signaled == 0);
 
-            // Signal StopThread that we are done
+            // Signal CloseInterfaces that we are done
             m_WaitThread.Set();
         }
 
